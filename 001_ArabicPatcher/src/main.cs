@@ -275,3 +275,26 @@ namespace ArabicPatcher
         public List<Variant> Variants = new List<Variant>();
     }
 }
+
+namespace ArabicPatcher
+{
+    static class Program
+    {
+        // يقرأ إعدادات اللعبة المضمّنة ثم يفتح النافذة
+        [STAThread]
+        static void Main()
+        {
+            Application.EnableVisualStyles();
+            Application.SetCompatibleTextRenderingDefault(false);
+            GameConfig cfg;
+            try { cfg = GameConfig.Load(); }
+            catch (Exception e)
+            {
+                MessageBox.Show("تعذّر قراءة إعدادات البرنامج:\n" + e.Message, "تعريب", MessageBoxButtons.OK, MessageBoxIcon.Error,
+                    MessageBoxDefaultButton.Button1, MessageBoxOptions.RightAlign | MessageBoxOptions.RtlReading);
+                return;
+            }
+            Application.Run(new MainForm(cfg));
+        }
+    }
+}

@@ -127,10 +127,10 @@ namespace UnityEngine
         public bool dynamic { get; private set; }
         public Material material { get; private set; }
 
-        // the first name stands for the OS font found; its line is a quarter taller than its size
+        // the first name stands for the OS font found; its line is 1.15 times its size
         public static Font CreateDynamicFontFromOSFont(string[] fontnames, int size)
         {
-            return new Font { name = fontnames[0], fontSize = size, lineHeight = (int)Math.Round(size * 1.25), dynamic = true,
+            return new Font { name = fontnames[0], fontSize = size, lineHeight = (int)Math.Round(size * 1.15), dynamic = true,
                               material = new Material { name = fontnames[0] + " Material" } };
         }
         public static Font CreateDynamicFontFromOSFont(string fontname, int size) { return CreateDynamicFontFromOSFont(new[] { fontname }, size); }

@@ -27,7 +27,7 @@ namespace ArabicPatcher
         }
 
         // خطوات المنصة التي ينتمي إليها المجلد، أو كل المنصات باختصار
-        public static string Steps(string dir)
+        static string Steps(string dir)
         {
             if (dir != null)
             {

@@ -47,7 +47,7 @@ namespace ArabicPatcher
             int hdr = ReadByte(delta);
             if ((hdr & 0x01) != 0) throw new InvalidDataException("VCDIFF: secondary compression is not supported");
             if ((hdr & 0x02) != 0) throw new InvalidDataException("VCDIFF: custom code tables are not supported");
-            if ((hdr & 0x04) != 0) Skip(delta, ReadInt(delta));   // xdelta3 application header
+            if ((hdr & 0x04) != 0) Read(delta, ReadInt(delta));   // xdelta3 application header
 
             using (var src = new FileStream(source, FileMode.Open, FileAccess.Read, FileShare.ReadWrite, 1 << 16))
             using (var outp = new FileStream(dest, FileMode.Create, FileAccess.ReadWrite, FileShare.None, 1 << 16))
@@ -199,7 +199,5 @@ namespace ArabicPatcher
                 off += k; n -= k;
             }
         }
-
-        static void Skip(Stream s, long n) { Read(s, n); }
     }
 }

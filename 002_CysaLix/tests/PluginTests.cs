@@ -92,6 +92,8 @@ public class PluginTests
         Assert.Equal(29, t.fontSize);
         t.fontSize = 24;
         Assert.Equal(24, t.fontSize);
+        t.text = "مرحبا ۱۲٫۵";                                // a Persian number keeps its order
+        Assert.Equal("۱۲٫۵ " + Rev(ArabicShaper.Shape("مرحبا")), t.text);
     }
 
     [Fact]

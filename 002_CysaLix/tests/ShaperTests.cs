@@ -37,6 +37,8 @@ public class ShaperTests
         Assert.Equal(new[] { 3, 2, 0, 1 }, ArabicShaper.VisualOrder(new List<char>("ab ج")));
         Assert.Equal(new[] { 2, 3, 4, 5, 6, 1, 0 }, ArabicShaper.VisualOrder(new List<char>("ج 12.5%")));
         Assert.Equal(new[] { 4, 3, 2, 1, 0 }, ArabicShaper.VisualOrder(new List<char>("ج. .ب")));
+        Assert.Equal(new[] { 2, 3, 4, 1, 0 }, ArabicShaper.VisualOrder(new List<char>("ج ٣٫٥")));        // Arabic decimal separator
+        Assert.Equal(new[] { 2, 3, 4, 5, 1, 0 }, ArabicShaper.VisualOrder(new List<char>("ج ۱۲٫۵")));   // extended (Persian) digits
     }
 
     [Fact]

@@ -104,10 +104,11 @@ namespace CysaLix.Core
         }
         public static Dir Classify(char c)
         {
-            // Digits 0x0660–0x0669 count as Dir.L so numbers read left to right, the listed
-            // punctuation is neutral, and every other Arabic code point is Dir.R.
-            if (IsArabicAny(c)) return (c >= 0x0660 && c <= 0x0669) ? Dir.L
-                                       : (c == '،' || c == '؛' || c == '؟' || c == 0x066A) ? Dir.N
+            // Digits 0x0660–0x0669 and 0x06F0–0x06F9 count as Dir.L so numbers read left to
+            // right, the listed punctuation and number separators are neutral, and every other
+            // Arabic code point is Dir.R.
+            if (IsArabicAny(c)) return ((c >= 0x0660 && c <= 0x0669) || (c >= 0x06F0 && c <= 0x06F9)) ? Dir.L
+                                       : (c == '،' || c == '؛' || c == '؟' || c == 0x066A || c == 0x066B || c == 0x066C) ? Dir.N
                                        : Dir.R;
             // Letters and digits of any other script are Dir.L; spaces, symbols and everything
             // else are Dir.N.
@@ -208,7 +209,7 @@ namespace CysaLix.Core
         }
         static bool IsDigit(char c)
         {
-            return (c >= '0' && c <= '9') || (c >= 0x0660 && c <= 0x0669);
+            return (c >= '0' && c <= '9') || (c >= 0x0660 && c <= 0x0669) || (c >= 0x06F0 && c <= 0x06F9);
         }
         public static int[] VisualOrder(IList<char> chars)
         {

@@ -315,7 +315,7 @@ namespace CysaLix.Inscryption
             // In ASCII only letters and digits are strong LTR; space and punctuation fall to
             // neutral in FlipLtr.
             if (c < 128) return char.IsLetterOrDigit(c);
-            if (c >= 0x0660 && c <= 0x0669) return true; // Eastern Arabic digits keep their own number direction
+            if ((c >= 0x0660 && c <= 0x0669) || (c >= 0x06F0 && c <= 0x06F9)) return true; // Eastern Arabic digits keep their own number direction
             // Arabic chars and the whole private-use range U+E000–U+F8FF count as RTL.
             if (ArabicShaper.IsArabicAny(c) || (c >= 0xE000 && c <= 0xF8FF)) return false;
             // Other scripts, such as accented Latin, are LTR when they are letters or digits.
@@ -340,14 +340,14 @@ namespace CysaLix.Inscryption
             for (int i = pos; i < s.Length; i++) vis.Add(i);
 
             int n = vis.Count;
-            // Y is neutral, L strong LTR, A Arabic and B a line break; the loop below tests the
-            // literals 1 and 0 for L and Y.
+            // Y is neutral (as are the Arabic decimal and thousands separators), L strong LTR, A
+            // Arabic and B a line break; the loop below tests the literals 1 and 0 for L and Y.
             const int Y = 0, L = 1, A = 2, B = 3;
             var type = new int[n];
             for (int k = 0; k < n; k++)
             {
                 char c = chars[vis[k]];
-                type[k] = (c == '\n') ? B : (IsLtr(c) ? L : (ArabicShaper.IsArabicAny(c) ? A : Y));
+                type[k] = (c == '\n') ? B : (IsLtr(c) ? L : (ArabicShaper.IsArabicAny(c) && c != 0x066B && c != 0x066C ? A : Y));
             }
             // Y (space/separator): joins the LTR run when the nearest strong neighbors on both sides are LTR
             var resv = new bool[n];

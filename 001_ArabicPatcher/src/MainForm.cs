@@ -557,9 +557,10 @@ namespace ArabicPatcher
                 string f2 = found;
                 // Read before queueing to the UI so the decision uses the value at the moment the
                 // scan ended. Only a scan that finished without a result and was not stopped marks
-                // deepScanFailed, so a stopped scan can be started again.
+                // deepScanFailed, so a stopped scan can be started again. The buttons are refreshed
+                // at once, so the stop button is not left usable while the follow-up check runs.
                 bool stopped = cancelScan;
-                Ui(() => { scanning = false; if (f2 == null && !stopped) deepScanFailed = true; });
+                Ui(() => { scanning = false; if (f2 == null && !stopped) deepScanFailed = true; UpdateButtons(); });
 
                 engine.GameDir = f2;
                 Ui(() => { SetPath(f2); });

@@ -1,6 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Reflection;
+using System.Threading;
+using System.Windows.Forms;
 using ArabicPatcher;
 using Xunit;
 
@@ -89,6 +92,26 @@ public class LocatorTests
             Assert.All(steps, f => Assert.True(f < 1));
             Assert.Null(GameLocator.DeepScan(cfg, () => true, (s, f) => { }, new List<string> { root }));
             Assert.Null(GameLocator.DeepScan(cfg, () => false, (s, f) => { }, new List<string> { Path.Combine(root, "Empty") }));
+        }
+    }
+
+    [Fact]
+    public void DeepScan_InTheWindow_LeavesNoStopButtonWhileTheFoundFolderIsChecked()
+    {
+        using (var t = new TestGame())
+        {
+            File.WriteAllText(t.Path_("StandInGame.exe"), "");
+            Directory.CreateDirectory(t.Path_("Data"));
+            File.WriteAllBytes(t.Path_("Data/big.bin"), new byte[64 << 20]);       // hashed by the check
+            using (var form = new MainForm(t.Config("KnownPath=" + t.Dir + "\nMarker=StandInGame.exe\nFile=Data/big.bin|a|" + (64 << 20) + "|b|1|f\n")))
+            {
+                Func<string, object> field = n => typeof(MainForm).GetField(n, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(form);
+                typeof(MainForm).GetMethod("DoDeepScan", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(form, null);
+                while ((bool)field("scanning")) { Application.DoEvents(); Thread.Sleep(1); }
+                Assert.True((bool)field("busy"));
+                Assert.False(((Control)field("btnCheck")).Enabled);
+                while ((bool)field("busy")) { Application.DoEvents(); Thread.Sleep(1); }
+            }
         }
     }
 

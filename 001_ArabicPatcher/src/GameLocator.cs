@@ -344,11 +344,11 @@ namespace ArabicPatcher {
                 targets[leaf].Add(rel);
             }
             // Without explicit roots every ready fixed drive is scanned.
-            List<string> roots2 = roots ?? new List<string>(FixedDrives());
+            List<string> scanRoots = roots ?? new List<string>(FixedDrives());
             var work = new List<KeyValuePair<string,string>>();   // (جذر, مجلد ابن)
             // Work is split into first-level children of each root, minus SkipNames, so progress
             // advances per child; files lying directly in a root are never examined.
-            foreach (string root in roots2)
+            foreach (string root in scanRoots)
                 foreach (string child in SafeDirs(root))
                     if (!SkipNames.Contains(Path.GetFileName(child)))
                         work.Add(new KeyValuePair<string,string>(root, child));

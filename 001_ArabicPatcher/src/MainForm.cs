@@ -554,19 +554,18 @@ namespace ArabicPatcher
                 {
                     found = GameLocator.DeepScan(cfg, () => cancelScan, (step, f) => Report(step, f));
                 }
-                string f2 = found;
                 // Read before queueing to the UI so the decision uses the value at the moment the
                 // scan ended. Only a scan that finished without a result and was not stopped marks
                 // deepScanFailed, so a stopped scan can be started again. The buttons are refreshed
                 // at once, so the stop button is not left usable while the follow-up check runs.
                 bool stopped = cancelScan;
-                Ui(() => { scanning = false; if (f2 == null && !stopped) deepScanFailed = true; UpdateButtons(); });
+                Ui(() => { scanning = false; if (found == null && !stopped) deepScanFailed = true; UpdateButtons(); });
 
-                engine.GameDir = f2;
-                Ui(() => { SetPath(f2); });
-                if (f2 == null) return GameState.NotFound;
+                engine.GameDir = found;
+                Ui(() => { SetPath(found); });
+                if (found == null) return GameState.NotFound;
                 // Only a found folder is remembered.
-                GameLocator.Remember(cfg, f2);
+                GameLocator.Remember(cfg, found);
                 return engine.Check(new StepProgress(Report));
             }, null);
             UpdateButtons();
@@ -579,8 +578,7 @@ namespace ArabicPatcher
         /// </summary>
         private void DoInstall()
         {
-            string running = engine.RunningProcess();
-            if (running != null)
+            if (engine.RunningProcess() != null)
             {
                 Msg("اللعبة مفتوحة الآن. أغلق اللعبة ثم حاول مرة أخرى.", MessageBoxIcon.Warning);
                 return;
@@ -599,8 +597,7 @@ namespace ArabicPatcher
         /// </summary>
         private void DoRestore()
         {
-            string running = engine.RunningProcess();
-            if (running != null)
+            if (engine.RunningProcess() != null)
             {
                 Msg("اللعبة مفتوحة الآن. أغلق اللعبة ثم حاول مرة أخرى.", MessageBoxIcon.Warning);
                 return;

@@ -122,7 +122,7 @@ public class PatchEngine {
   }
 
   //per-file state: 1 original, 2 translated, 3 an older translation, 0 anything else (game updated)
-  private int[] FileStates(Variant v, System.Collections.Generic.Dictionary<string, string> cache, StepProgress p, string step, double from, double to, ref long done, long total) {
+  private int[] FileStates(Variant v, Dictionary<string, string> cache, StepProgress p, string step, double from, double to, ref long done, long total) {
     // Works out each file's state by size first and then by hash. Hashes are cached by full path,
     // so a file listed by several variants is read once. Progress maps the bytes hashed so far
     // into the range from..to. For example, with from 0, to 0.12 and total 500 MB, 250 MB hashed
@@ -155,11 +155,11 @@ public class PatchEngine {
   private int[] Detect(StepProgress p, double from, double to) {
     // Paths are compared case-insensitively to match Windows file names. The cache is shared by
     // every variant tried below.
-    var cache = new System.Collections.Generic.Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+    var cache = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
     // Adds up only the files that will actually be hashed (known size and not yet counted through
     // seen), so the progress bar reaches `to` when hashing ends.
     long total = 0, done = 0;
-    var seen = new System.Collections.Generic.HashSet<string>(StringComparer.OrdinalIgnoreCase);
+    var seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
     foreach (var v in cfg.Variants) if (VariantPresent(v))
       foreach (var f in v.Files) {
         string path = Path.Combine(GameDir, f.RelPath);
@@ -208,10 +208,10 @@ public class PatchEngine {
     // ours.
     AppendPending = false;
     bool anyAppendOurs = false;
-    foreach (var m in Active.Appends) {
-      int ma = AppendState(m);
-      if (ma == 1) AppendPending = true;
-      if (ma == 2) anyAppendOurs = true;
+    foreach (var a in Active.Appends) {
+      int s = AppendState(a);
+      if (s == 1) AppendPending = true;
+      if (s == 2) anyAppendOurs = true;
     }
     //in-place patches may live in files the main scan skips
     bool ipPending = false, ipOurs = false;
@@ -355,22 +355,22 @@ public class PatchEngine {
     total = 0; for (int i = 0; i < files.Count; i++) if (states[i] == 1 || states[i] == 3) total += files[i].ArSize;
     var tmps = new string[files.Count]; //new Arabic files, named on disk before anything live is touched
     try {
-      long nd = 0;
+      long written = 0;
       for (int i = 0; i < files.Count; i++) if (states[i] == 1 || states[i] == 3) {
         var f = files[i];
         string live = Path.Combine(GameDir, f.RelPath);
         tmps[i] = live + ".arabic.tmp";
         // at holds the bytes of earlier files. The decoder's progress value is added to it, as a
         // running count within the current file.
-        long at = nd;
+        long at = written;
         ApplyDelta(f.FwdRes, states[i] == 3 ? BackupPath(v, f) : live, tmps[i], f.ArSize, n => { p("جارٍ تطبيق التعريب…", 0.30 + 0.50 * (at + n) / Math.Max(1, total)); });
-        nd += f.ArSize;
+        written += f.ArSize;
       }
       // Every temp is hashed before any live file is touched. One bad temp throws, and the finally
       // block deletes all temps, so the game stays as it was.
       done = 0;
       for (int i = 0; i < files.Count; i++) if (tmps[i] != null) {
-        string got = Md5(tmps[i], n2 => { done += n2; p("جارٍ التحقق من سلامة الملفات…", 0.80 + 0.17 * done / Math.Max(1, total)); });
+        string got = Md5(tmps[i], n => { done += n; p("جارٍ التحقق من سلامة الملفات…", 0.80 + 0.17 * done / Math.Max(1, total)); });
         if (got != files[i].ArMd5) throw new UserError("فشل التحقق من ملفات التعريب. لم يتم تعديل اللعبة.", false);
       }
       EnsureNotRunning();
@@ -461,7 +461,7 @@ public class PatchEngine {
         // After a reverse delta, done is set to at plus the original size, so the next file's
         // progress starts from the right point.
         if (File.Exists(bk) && new FileInfo(bk).Length == f.OrigSize) Copy(bk, tmps[i], ob);
-        else if (states[i] == 2 && f.RevRes != null) { ApplyDelta(f.RevRes, src, tmps[i], f.OrigSize, n2 => { p("جارٍ إرجاع الملفات الأصلية…", 0.20 + 0.55 * (at + n2) / total); }); done = at + f.OrigSize; }
+        else if (states[i] == 2 && f.RevRes != null) { ApplyDelta(f.RevRes, src, tmps[i], f.OrigSize, n => { p("جارٍ إرجاع الملفات الأصلية…", 0.20 + 0.55 * (at + n) / total); }); done = at + f.OrigSize; }
         else throw new UserError("لا توجد نسخة احتياطية لهذه الملفات.\nلإرجاع اللعبة الأصلية استخدم خيار فحص سلامة الملفات من المنصة التي ثبّتّ منها اللعبة.", true);
       }
       // All temps are verified before any swap, so a bad backup or delta leaves every game file
@@ -509,7 +509,7 @@ public class PatchEngine {
     using (var fs = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite, 1 << 20)) {
       fs.Seek(offset, SeekOrigin.Begin);
       var buf = new byte[1 << 20]; long left = size;
-      while (left > 0) { int n2 = fs.Read(buf, 0, (int)Math.Min(buf.Length, left)); if (n2 <= 0) break; md5.TransformBlock(buf, 0, n2, null, 0); left -= n2; }
+      while (left > 0) { int n = fs.Read(buf, 0, (int)Math.Min(buf.Length, left)); if (n <= 0) break; md5.TransformBlock(buf, 0, n, null, 0); left -= n; }
       md5.TransformFinalBlock(buf, 0, 0);
       return left == 0 ? BitConverter.ToString(md5.Hash).Replace("-", "").ToLowerInvariant() : "";
     }
@@ -679,10 +679,10 @@ public class PatchEngine {
   }
 
   //paths and markers we added (our manifest)
-  private System.Collections.Generic.List<string> ReadManifest() {
+  private List<string> ReadManifest() {
     // Lines are trimmed and blank ones dropped. A read error gives an empty list. Contains checks
     // below compare the exact text.
-    var list = new System.Collections.Generic.List<string>();
+    var list = new List<string>();
     try { if (File.Exists(ManifestPath)) foreach (var l in File.ReadAllLines(ManifestPath, Encoding.UTF8)) if (l.Trim().Length > 0) list.Add(l.Trim()); } catch { }
     return list;
   }
@@ -703,15 +703,15 @@ public class PatchEngine {
     if (!string.IsNullOrEmpty(v.BlModule)) BlPrecheck();
     // Collects modules whose marker already exists but whose shared file is not in our manifest,
     // that is, modules installed by something else. Their shared files are not overwritten below.
-    var addedGroup = new System.Collections.Generic.HashSet<string>(StringComparer.OrdinalIgnoreCase);
+    var foreignGroups = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
     foreach (var a in v.Adds) {
       string b = a.Shared ? SharedGroupMarker(a) : null;
-      if (b != null && File.Exists(Full(b)) && !manifest.Contains(a.RelPath)) addedGroup.Add(b);
+      if (b != null && File.Exists(Full(b)) && !manifest.Contains(a.RelPath)) foreignGroups.Add(b);
     }
     foreach (var a in v.Adds) {
       string path = Full(a.RelPath);
       // Skipped files still add their size to done, so the progress bar stays in step with total.
-      if (a.Shared && SharedGroupMarker(a) != null && addedGroup.Contains(SharedGroupMarker(a))) { done += a.Size; continue; } //that module is already there
+      if (a.Shared && SharedGroupMarker(a) != null && foreignGroups.Contains(SharedGroupMarker(a))) { done += a.Size; continue; } //that module is already there
       if (a.Shared && File.Exists(path) && SharedGroupMarker(a) == null) { done += a.Size; Log("keep existing " + a.RelPath); continue; } //keep what is already there
       if (!a.Shared && OurFileOk(a)) { done += a.Size; if (!manifest.Contains(a.RelPath)) manifest.Add(a.RelPath); continue; }
       // Unpacks into a temp, gunzipping only for .gz resources, with progress over 0.05..0.90, and
@@ -1092,7 +1092,7 @@ public class PatchEngine {
   private static Encoding EncodingOf(string path) {
     byte[] b = File.ReadAllBytes(path);
     bool bom = b.Length >= 3 && b[0] == 0xEF && b[1] == 0xBB && b[2] == 0xBF;
-    return new System.Text.UTF8Encoding(bom);
+    return new UTF8Encoding(bom);
   }
 
   //every UserModData block keeps its version; only the flag changes

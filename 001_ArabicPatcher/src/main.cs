@@ -121,10 +121,9 @@ namespace ArabicPatcher
         {
             GameConfig g = new GameConfig();
             Variant cur = null;
-            string txt = text;
             // Splitting on '\n' and then trimming also strips a trailing '\r', so CRLF text parses
             // the same as LF text.
-            foreach (string line0 in txt.Split('\n'))
+            foreach (string line0 in text.Split('\n'))
             {
                 string line = line0.Trim();
                 if (line.Length == 0 || line.StartsWith("#")) continue;

@@ -173,23 +173,23 @@ namespace CysaLix.Core
                 if (Forms.TryGetValue(ch, out f))
                 {
                     int p = prevReal(k), nx = nextReal(k);
-                    bool couJoins = p >= 0 && JoinsBoth(s[p]);
+                    bool prevJoins = p >= 0 && JoinsBoth(s[p]);
                     // 0x0644 before a LamAlef key is emitted as one ligature, and k jumps to that
                     // key, so both letters and any marks between them are consumed.
                     if (ch == 0x0644 && nx >= 0 && LamAlef.ContainsKey(s[nx]))
-                    { o.Append((char)(couJoins ? LamAlef[s[nx]] + 1 : LamAlef[s[nx]])); k = nx; continue; }
+                    { o.Append((char)(prevJoins ? LamAlef[s[nx]] + 1 : LamAlef[s[nx]])); k = nx; continue; }
                     // The next letter is considered only when this letter has an initial form;
                     // letters without one never join forward.
                     bool nxtJoins = f[2] != 0 && nx >= 0 && JoinsRight(s[nx]);
                     // For three joining letters, the middle one gets f[3], the first gets f[2] and
                     // the last gets f[1]. A missing form falls through to the next option, ending
                     // at f[0].
-                    ushort form = (couJoins && nxtJoins && f[3] != 0) ? f[3]
-                        : (couJoins && f[1] != 0) ? f[1]
+                    ushort form = (prevJoins && nxtJoins && f[3] != 0) ? f[3]
+                        : (prevJoins && f[1] != 0) ? f[1]
                         : (nxtJoins && f[2] != 0) ? f[2] : f[0];
                     o.Append((char)form);
                 }
-                else { char mm; o.Append((IsMirrored(ch, out mm) && ResolveNeutral(s, k, inTag) == Dir.R) ? mm : ch); }
+                else { char mirror; o.Append((IsMirrored(ch, out mirror) && ResolveNeutral(s, k, inTag) == Dir.R) ? mirror : ch); }
             }
             return o.ToString();
         }

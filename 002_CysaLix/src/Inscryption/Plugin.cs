@@ -37,7 +37,7 @@ namespace CysaLix.Inscryption
         /// reflection; while it is null, IsFrench returns false and both translation postfixes
         /// leave results alone.
         /// </summary>
-        private static System.Reflection.PropertyInfo currentLanguage;
+        private static PropertyInfo currentLanguage;
         /// <summary>
         /// Arabic keyed by Norm of the English column; for ordinary rows the first row wins.
         /// </summary>
@@ -113,28 +113,28 @@ namespace CysaLix.Inscryption
                 if (m.Name == "Translate") Post(h, m, "TranslatePost");
                 else if (m.Name == "TranslateWithID") Post(h, m, "TranslateIdPost");
             }
-            var ent = AccessTools.TypeByName("LocalizedLanguageNames");
-            if (ent != null)
+            var languageNames = AccessTools.TypeByName("LocalizedLanguageNames");
+            if (languageNames != null)
             {
                 // Writes shaped Arabic into the French slot of the game's language-name and
                 // button-text arrays, in place, so the language menu shows Arabic for that slot.
-                SetArrayItem(ent, "NAMES", frenchValue, Prep("العربية"));
-                SetArrayItem(ent, "SET_LANGUAGE_BUTTON_TEXT", frenchValue, Prep("إعادة التشغيل بالعربية"));
+                SetArrayItem(languageNames, "NAMES", frenchValue, Prep("العربية"));
+                SetArrayItem(languageNames, "SET_LANGUAGE_BUTTON_TEXT", frenchValue, Prep("إعادة التشغيل بالعربية"));
             }
 
             // Prefixes on the text setters receive the assigned value by ref and can replace it
             // before the component stores it.
-            Pre(h, typeof(UnityEngine.UI.Text).GetProperty("text").GetSetMethod(), "UiTextPre");
-            Pre(h, typeof(UnityEngine.TextMesh).GetProperty("text").GetSetMethod(), "TextMeshPre");
-            Pre(h, typeof(TMPro.TMP_Text).GetProperty("text").GetSetMethod(), "TmpPre");
-            foreach (var m in typeof(TMPro.TMP_Text).GetMethods(BindingFlags.Instance | BindingFlags.Public))
+            Pre(h, typeof(Text).GetProperty("text").GetSetMethod(), "UiTextPre");
+            Pre(h, typeof(TextMesh).GetProperty("text").GetSetMethod(), "TextMeshPre");
+            Pre(h, typeof(TMP_Text).GetProperty("text").GetSetMethod(), "TmpPre");
+            foreach (var m in typeof(TMP_Text).GetMethods(BindingFlags.Instance | BindingFlags.Public))
                 if (m.Name == "SetText") { var ps = m.GetParameters(); if (ps.Length >= 1 && ps[0].ParameterType == typeof(string) && (ps.Length == 1 || (ps.Length == 2 && ps[1].ParameterType == typeof(bool)))) Pre(h, m, "TmpSetTextPre"); }
             // Postfixes on the font setters run after the game assigns a font and put the Arabic
             // font back when the text is already shaped Arabic.
-            Post(h, typeof(UnityEngine.TextMesh).GetProperty("font").GetSetMethod(), "TextMeshFontPost");
-            Post(h, typeof(UnityEngine.UI.Text).GetProperty("font").GetSetMethod(), "UiFontPost");
+            Post(h, typeof(TextMesh).GetProperty("font").GetSetMethod(), "TextMeshFontPost");
+            Post(h, typeof(Text).GetProperty("font").GetSetMethod(), "UiFontPost");
             // keep our best-fit shrunken size even when the game re-applies its own fontSize
-            Pre(h, typeof(UnityEngine.UI.Text).GetProperty("fontSize").GetSetMethod(), "UiSizePre");
+            Pre(h, typeof(Text).GetProperty("fontSize").GetSetMethod(), "UiSizePre");
 
             // LocalizeFont.ChangeFontForLanguage reapplies the game's language font; its postfix
             // restores ours on Arabic text.
@@ -148,12 +148,12 @@ namespace CysaLix.Inscryption
             foreach (var m in typeof(UnityEngine.TextCore.LowLevel.FontEngine).GetMethods(BindingFlags.Static | BindingFlags.Public)) {
                 if (m.Name != "LoadFontFace") continue;
                 var ps = m.GetParameters();
-                if (ps.Length >= 1 && ps[0].ParameterType == typeof(UnityEngine.Font) && ps.Length <= 2)
+                if (ps.Length >= 1 && ps[0].ParameterType == typeof(Font) && ps.Length <= 2)
                     Pre(h, m, ps.Length == 1 ? "LoadFacePre1" : "LoadFacePre2");
             }
 
             // layout-time rewrap at the node's actual width, for fits that happen after our SetText
-            var pop = AccessTools.Method(typeof(UnityEngine.UI.Text), "OnPopulateMesh", new Type[] { typeof(UnityEngine.UI.VertexHelper) });
+            var pop = AccessTools.Method(typeof(Text), "OnPopulateMesh", new Type[] { typeof(VertexHelper) });
             // Prefix before UI.Text builds its mesh, where the node's final width is known.
             if (pop != null) Pre(h, pop, "UiPopulatePre");
             else Log.LogWarning("Text.OnPopulateMesh not found");
@@ -290,7 +290,7 @@ namespace CysaLix.Inscryption
                 if (c.StartsWith("[leshy:") && c.Length > 8)
                     c = "[leshy:" + Prep(c.Substring(7, c.Length - 8)) + "]";
                 codes.Add(c);
-                return ((char)(0xE000 + codes.Count - 1)).ToString();
+                return ((char)(PH + codes.Count - 1)).ToString();
             });
             string shaped = ArabicShaper.Shape(masked);
             var sb = new StringBuilder();
@@ -298,7 +298,7 @@ namespace CysaLix.Inscryption
                 // A char below U+E000 gives a negative index and one past the last code gives too
                 // large an index; both are copied as they are, so only real placeholders are
                 // restored.
-                int idx = ch - 0xE000;
+                int idx = ch - PH;
                 if (idx >= 0 && idx < codes.Count) sb.Append(codes[idx]);
                 else sb.Append(ch);
             }
@@ -341,7 +341,7 @@ namespace CysaLix.Inscryption
 
             int n = vis.Count;
             // Y is neutral (as are the Arabic decimal and thousands separators), L strong LTR, A
-            // Arabic and B a line break; the loop below tests the literals 1 and 0 for L and Y.
+            // Arabic and B a line break.
             const int Y = 0, L = 1, A = 2, B = 3;
             var type = new int[n];
             for (int k = 0; k < n; k++)
@@ -350,18 +350,18 @@ namespace CysaLix.Inscryption
                 type[k] = (c == '\n') ? B : (IsLtr(c) ? L : (ArabicShaper.IsArabicAny(c) && c != 0x066B && c != 0x066C ? A : Y));
             }
             // Y (space/separator): joins the LTR run when the nearest strong neighbors on both sides are LTR
-            var resv = new bool[n];
+            var inLtrRun = new bool[n];
             // A neutral joins an LTR run only when the nearest non-neutral on each side is L;
             // Arabic, a newline or the string's edge stops it. In "abc 12" the space sits between
             // c and 1, so the whole span becomes one run.
             for (int k = 0; k < n; k++)
             {
-                if (type[k] == 1) resv[k] = true;
-                else if (type[k] == 0)
+                if (type[k] == L) inLtrRun[k] = true;
+                else if (type[k] == Y)
                 {
-                    int pr = k - 1; while (pr >= 0 && type[pr] == 0) pr--;
-                    int nx = k + 1; while (nx < n && type[nx] == 0) nx++;
-                    resv[k] = pr >= 0 && nx < n && type[pr] == 1 && type[nx] == 1;
+                    int pr = k - 1; while (pr >= 0 && type[pr] == Y) pr--;
+                    int nx = k + 1; while (nx < n && type[nx] == Y) nx++;
+                    inLtrRun[k] = pr >= 0 && nx < n && type[pr] == L && type[nx] == L;
                 }
             }
             // Each maximal run is reversed through the position list: "abc 12" becomes "21 cba",
@@ -370,8 +370,8 @@ namespace CysaLix.Inscryption
             int j = 0; bool any = false;
             while (j < n)
             {
-                if (!resv[j]) { j++; continue; }
-                int e = j; while (e + 1 < n && resv[e + 1]) e++;
+                if (!inLtrRun[j]) { j++; continue; }
+                int e = j; while (e + 1 < n && inLtrRun[e + 1]) e++;
                 int a = j, b = e;
                 while (a < b) { var t = chars[vis[a]]; chars[vis[a]] = chars[vis[b]]; chars[vis[b]] = t; any = true; a++; b--; }
                 j = e + 1;
@@ -553,7 +553,7 @@ namespace CysaLix.Inscryption
         /// The backing m_Text field lets handlers read and write the stored string without going
         /// through the patched text setter.
         /// </summary>
-        private static FieldInfo uiTextField = AccessTools.Field(typeof(UnityEngine.UI.Text), "m_Text");
+        private static FieldInfo uiTextField = AccessTools.Field(typeof(Text), "m_Text");
         /// <summary>
         /// Per TMP instance: Key is the flipped string we set, Value the logical text it came from.
         /// </summary>
@@ -598,7 +598,7 @@ namespace CysaLix.Inscryption
         private static readonly Dictionary<int, int> origSize = new Dictionary<int, int>();
 
         // a font swap on a UI.Text that already holds shaped Arabic gets our font back
-        private static void UiFontPost(UnityEngine.UI.Text __instance, UnityEngine.Font value)
+        private static void UiFontPost(Text __instance, Font value)
         {
             // Reads m_Text directly; switches back only when the stored text counts as shaped
             // Arabic.
@@ -611,7 +611,7 @@ namespace CysaLix.Inscryption
         /// Swaps the value only when the game sets exactly the pre-Arabic size: with orig 30 and ar
         /// 19, setting 30 becomes 19 while setting 24 stays 24.
         /// </summary>
-        private static void UiSizePre(UnityEngine.UI.Text __instance, ref int value)
+        private static void UiSizePre(Text __instance, ref int value)
         {
             if (arFont == null || __instance.font != arFont) return;
             int id = __instance.GetInstanceID();
@@ -632,25 +632,25 @@ namespace CysaLix.Inscryption
         /// </summary>
         private static void PixelTextGetPost(object __instance, ref string __result)
         {
-            var uiUnreshape = pixelMainText.GetValue(__instance) as Text;
+            var mainText = pixelMainText.GetValue(__instance) as Text;
             KeyValuePair<string, string> pv;
-            if (uiUnreshape != null && __result != null && lastSet.TryGetValue(uiUnreshape.GetInstanceID(), out pv) && pv.Key == __result)
+            if (mainText != null && __result != null && lastSet.TryGetValue(mainText.GetInstanceID(), out pv) && pv.Key == __result)
                 __result = pv.Value;
         }
 
         // LocalizeFont re-installs the game's own language font; re-apply ours only when the current
         // text is already Arabic; Latin text untouched
-        private static void ChangeFontPost(UnityEngine.Component __instance)
+        private static void ChangeFontPost(Component __instance)
         {
             // Only components carrying a UI.Text are handled, and only when the font is not
             // already ours.
-            var ui = __instance.GetComponent<UnityEngine.UI.Text>();
+            var ui = __instance.GetComponent<Text>();
             if (ui == null || ui.font == arFont) return;
             string cur = ui.text;
             if (cur != null && ArabicShaper.HasPresentationForms(cur)) UseArFont(ui);
         }
 
-        private static void TextMeshPre(UnityEngine.TextMesh __instance, ref string value)
+        private static void TextMeshPre(TextMesh __instance, ref string value)
         {
             // Raw Arabic is shaped first; after that only shaped text is converted.
             RawArabic(__instance, ref value);
@@ -665,7 +665,7 @@ namespace CysaLix.Inscryption
             lastSet[id] = new KeyValuePair<string, string>(value, logical);
         }
 
-        private static void SetTextMeshFont(UnityEngine.TextMesh tm)
+        private static void SetTextMeshFont(TextMesh tm)
         {
             // ArFont() creates the font on first use; the renderer's material is swapped too
             // because TextMesh draws through it.
@@ -675,7 +675,7 @@ namespace CysaLix.Inscryption
             if (mr != null) mr.sharedMaterial = arFont.material;
         }
 
-        private static void TextMeshFontPost(UnityEngine.TextMesh __instance, UnityEngine.Font value)
+        private static void TextMeshFontPost(TextMesh __instance, Font value)
         {
             if (value == null || value == arFont) return;
             string cur = __instance.text;
@@ -700,7 +700,7 @@ namespace CysaLix.Inscryption
 
         // Force the Arabic font on a UI.Text (capturing the true pre-Arabic size first) and size it down
         // to match the line height of the font it replaces.
-        private static void UseArFont(UnityEngine.UI.Text t)
+        private static void UseArFont(Text t)
         {
             if (t.font == ArFont()) return;
             var sourceFont = t.font;
@@ -720,16 +720,16 @@ namespace CysaLix.Inscryption
             if (sourceFont != null && sourceFont.lineHeight > 0)
                 ltrLineHt = sourceFont.dynamic && sourceFont.fontSize > 0
                     ? ((float)sourceFont.lineHeight * size) / sourceFont.fontSize
-                    : (float)sourceFont.lineHeight;
+                    : sourceFont.lineHeight;
             int sz = ltrLineHt > 0
                 ? Mathf.RoundToInt(ltrLineHt / 1.2f)
                 : Mathf.RoundToInt(size * ArSizeScale);
             // The result stays between 1 and the starting size, so the text never grows.
             sz = Mathf.Clamp(sz, 1, Mathf.Max(1, size));
             Log.LogInfo("UI.Text -> Arabic: " + NodePath(t.transform)
-                + " font=" + (sourceFont != null ? sourceFont.name + (sourceFont.dynamic ? " dyn" : " fixed") + " native=" + (int)sourceFont.fontSize + " line=" + sourceFont.lineHeight : "null")
-                + " size=" + size + " -> " + sz + " rect=" + ((Graphic)t).rectTransform.rect.size
-                + " scale=" + ((Component)t).transform.lossyScale.y.ToString("0.###")
+                + " font=" + (sourceFont != null ? sourceFont.name + (sourceFont.dynamic ? " dyn" : " fixed") + " native=" + sourceFont.fontSize + " line=" + sourceFont.lineHeight : "null")
+                + " size=" + size + " -> " + sz + " rect=" + t.rectTransform.rect.size
+                + " scale=" + t.transform.lossyScale.y.ToString("0.###")
                 + " h=" + t.horizontalOverflow + " v=" + t.verticalOverflow + " align=" + t.alignment);
             t.font = arFont;
             // This goes through UiSizePre, which only swaps the exact pre-Arabic size recorded in
@@ -886,7 +886,7 @@ namespace CysaLix.Inscryption
             // The Arabic asset is added once as a fallback of the node's current font asset, so
             // glyphs that font lacks come from it without replacing the game's font.
             if (cur == arTmp) return;
-            if (cur.fallbackFontAssetTable == null) cur.fallbackFontAssetTable = new System.Collections.Generic.List<TMP_FontAsset>();
+            if (cur.fallbackFontAssetTable == null) cur.fallbackFontAssetTable = new List<TMP_FontAsset>();
             if (!cur.fallbackFontAssetTable.Contains(arTmp))
             {
                 cur.fallbackFontAssetTable.Add(arTmp);
